@@ -1,5 +1,6 @@
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using TelteVel.Cmd;
 using Xunit;
 
@@ -12,6 +13,14 @@ namespace NetGitTool.Tests
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             Assert.Equal(dir + "\r\nb\r\nERROR:\r\nc", CMDHelper.RunWithReturn("pwd; echo c >&2; echo b", dir));
+        }
+
+        [Fact]
+        public void RunWithReturnReadsLargeErrorOutputWhileCommandRuns()
+        {
+            Task<string> run = Task.Run(() => CMDHelper.RunWithReturn("head -c 100000 /dev/zero | tr '\\0' e >&2; echo b"));
+            Assert.True(run.Wait(10000));
+            Assert.Equal("b\r\nERROR:\r\n" + new string('e', 100000), run.Result);
         }
 
         [Fact]

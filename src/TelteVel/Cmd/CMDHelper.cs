@@ -22,6 +22,8 @@ namespace TelteVel.Cmd
                 }
 
                 RunCmd(process, cmd);
+                // Read stderr while stdout is read, so neither pipe fills and blocks the command.
+                var errorReader = process.StandardError.ReadToEndAsync();
 
                 // With echo off, cmd.exe still echoes each typed line, so output up to and
                 // including the echoed command is skipped. If that line never appears, ReadLine
@@ -49,9 +51,7 @@ namespace TelteVel.Cmd
                     tmpOutput = process.StandardOutput.ReadLine();
                 }
 
-                // Read only after stdout is drained, so a command writing a lot to stderr can fill
-                // that pipe and block both sides.
-                string error = process.StandardError.ReadToEnd().Trim();
+                string error = errorReader.Result.Trim();
                 if (!string.IsNullOrEmpty(error))
                 {
                     output += "\r\nERROR:\r\n" + error;
